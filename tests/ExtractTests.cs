@@ -15,9 +15,9 @@ public class ExtractTests : IDisposable
 
     string P(string name) => Path.Combine(_dir, name);
 
-    static (int Code, string Out) Run(string[] args, string titleKeys = null)
+    (int Code, string Out) Run(string[] args, string titleKeys = null)
     {
-        var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = _dir };
         psi.ArgumentList.Add(Dll);
         foreach (string a in args) psi.ArgumentList.Add(a);
         psi.Environment["ENGAGE_TITLE_KEYS"] = titleKeys;
@@ -268,8 +268,8 @@ public class ExtractTests : IDisposable
 
         Assert.Equal(0, Run([_keys, "--aoc", nsp, P("two"), "0100000000011002"]).Code);
         AssertTree(two.RomFs, P("two"));
-        Assert.Equal(0, Run([_keys, "--aoc", nsp, P("img/two.img"), "0100000000011002", "--romfs-image"]).Code);
-        Assert.Equal(two.RomFs["/two.bin"], ImageFile(File.ReadAllBytes(P("img/two.img")), "/two.bin"));
+        Assert.Equal(0, Run([_keys, "--aoc", nsp, "two.img", "0100000000011002", "--romfs-image"]).Code);
+        Assert.Equal(two.RomFs["/two.bin"], ImageFile(File.ReadAllBytes(P("two.img")), "/two.bin"));
 
         (code, output) = Run([_keys, "--aoc", nsp, P("none"), "0100000000011003"]);
         Assert.NotEqual(0, code);

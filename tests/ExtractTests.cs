@@ -54,7 +54,7 @@ public class ExtractTests : IDisposable
         File.WriteAllText(P("bad.keys"), "header_key = not hex\n");
         foreach ((string keys, string titleKeys, string message) in new[]
         {
-            (" ", null, "Missing prod.keys path"), (P("none.keys"), null, "The prod.keys (argument 1 / input.keys) file does not exist"),
+            ("", null, "Missing prod.keys path"), (P("none.keys"), null, "The prod.keys (argument 1 / input.keys) file does not exist"),
             (_keys, P("none.txt"), "The title.keys (ENGAGE_TITLE_KEYS / input.title_keys) file does not exist"),
             (P("bad.keys"), null, "Cannot read the configured key files"),
         })
@@ -258,8 +258,8 @@ public class ExtractTests : IDisposable
     [Fact]
     public void ExtractsAddOnContent()
     {
-        var one = new Game { Id = 0x0100000000011001, MetaType = 0x82, Aoc = true };
-        var two = new Game { Id = 0x0100000000011002, MetaType = 0x82, Aoc = true, RomFs = new() { ["/two.bin"] = Pack.Bytes(0x300, 40) } };
+        var one = new Game { Id = 0x0100000000011001, MetaType = 0x82, Aoc = 5 };
+        var two = new Game { Id = 0x0100000000011002, MetaType = 0x82, Aoc = 4, RomFs = new() { ["/two.bin"] = Pack.Bytes(0x300, 40) } };
         string nsp = Pack.Nsp(P("dlc.nsp"), one.Entries().Concat(two.Entries()));
         var (code, output) = Run([_keys, "--aoc", nsp, P("one")]);
         Assert.Equal(0, code);
@@ -279,7 +279,7 @@ public class ExtractTests : IDisposable
     // A base game, its update and an add-on content in one package.
     IEnumerable<(string Name, byte[] Data)> Bundle() => new Game().Entries()
         .Concat(new Game { MetaId = 0x0100000000010800, MetaType = 0x81, Version = 0x10000 }.Entries())
-        .Concat(new Game { Id = 0x0100000000011001, MetaType = 0x82, Aoc = true }.Entries());
+        .Concat(new Game { Id = 0x0100000000011001, MetaType = 0x82, Aoc = 5 }.Entries());
 
     static IEnumerable<(string Name, byte[] Data)> WithoutMeta(IEnumerable<(string Name, byte[] Data)> entries) =>
         entries.Where(e => !e.Name.EndsWith(".cnmt.nca"));

@@ -279,7 +279,8 @@ class Game
     {
         ["/a.txt"] = "hello world"u8.ToArray(), ["/dir/c.nro"] = Pack.Bytes(0x100, 3), ["/dir/sub/b.bin"] = Pack.Bytes(0x600, 4),
     };
-    public bool Sparse, Aoc;       // Aoc: a PublicData NCA of the RomFS instead of Program and Control
+    public bool Sparse;
+    public byte Aoc;               // 5 (PublicData) or 4 (Data): an NCA of that type with the RomFS, not Program and Control
     public byte[] TitleKey;        // the Program and Control NCAs are under it, with a rights ID
     public int Ticket = -1;        // byte 0x281 of the .tik that carries TitleKey (0 common); -1: none
     public string Damage;          // a RomFS file whose first block no longer matches its hash
@@ -306,9 +307,9 @@ class Game
     {
         byte[] key = TitleKey ?? Pack.Bytes(16, 5), rights = TitleKey is null ? null : RightsId;
         var ncas = new List<(int Type, byte[] Data)>();
-        if (Aoc)
+        if (Aoc != 0)
         {
-            ncas.Add((5, Pack.Nca(5, Id, key, rights, false, Pack.Ivfc(Pack.RomFs(RomFs, null, out _)))));
+            ncas.Add((Aoc, Pack.Nca(Aoc, Id, key, rights, false, Pack.Ivfc(Pack.RomFs(RomFs, null, out _)))));
         }
         else
         {

@@ -84,9 +84,9 @@ namespace LibHac.Tools.FsSystem.NcaUtils
             }
             int i = Index(type);
             byte[] fs = Header.GetFsHeader(i).Bytes;
-            if (Header.GetFsHeader(i).ExistsSparseLayer())
+            if (Header.GetFsHeader(i).ExistsSparseLayer() || Bin.I64(fs, 0x180) != 0)
             {
-                throw new NotSupportedException("sparse layers are not built in the LibHac stand-in");
+                throw new NotSupportedException("sparse and compressed layers (FS header 0x170, 0x180) are not built in the LibHac stand-in");
             }
             long start = Header.Start(i);
             IStorage section = _storage.Slice(start, Header.End(i) - start);

@@ -169,7 +169,7 @@ static class Pack
         int[] dOff = Offsets(dirs, 0x18), fOff = Offsets(paths, 0x20);
         // The first entry from index i on whose parent is dir, as its table offset.
         int Find(List<string> l, int[] off, int i, string dir) => l.FindIndex(i, e => e != "" && Parent(e) == dir) is int j and >= 0 ? off[j] : -1;
-        long dh = img.Position = Align(img.Length);
+        long dh = img.Position = Align(Math.Max(img.Length, 0x200));
         w.Write(0);
         for (int i = 0; i < dirs.Count; i++)
         {

@@ -144,6 +144,8 @@ static class Pack
 
     static string Parent(string p) => p[..p.LastIndexOf('/')];
 
+    static string Leaf(string p) => p[(p.LastIndexOf('/') + 1)..];
+
     // A RomFS: the header, the file data from 0x200 (each file 0x200-aligned), then hash tables of
     // one bucket and the directory and file tables. damageAt: where the damaged file starts.
     public static byte[] RomFs(Dictionary<string, byte[]> files, string damage, out int damageAt)
@@ -207,14 +209,14 @@ static class Pack
         var o = new int[l.Count + 1];
         for (int i = 0; i < l.Count; i++)
         {
-            o[i + 1] = o[i] + head + ((Encoding.UTF8.GetByteCount(l[i][(l[i].LastIndexOf('/') + 1)..]) + 3) & ~3);
+            o[i + 1] = o[i] + head + ((Encoding.UTF8.GetByteCount(Leaf(l[i])) + 3) & ~3);
         }
         return o;
     }
 
     static void Name(BinaryWriter w, string path)
     {
-        byte[] n = Encoding.UTF8.GetBytes(path[(path.LastIndexOf('/') + 1)..]);
+        byte[] n = Encoding.UTF8.GetBytes(Leaf(path));
         w.Write(n.Length);
         w.Write(n);
         w.Write(new byte[(4 - n.Length % 4) % 4]);

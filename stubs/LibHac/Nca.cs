@@ -83,8 +83,9 @@ namespace LibHac.Tools.FsSystem.NcaUtils
                 throw new ArgumentException($"the NCA has no {type} section");
             }
             int i = Index(type);
-            byte[] fs = Header.GetFsHeader(i).Bytes;
-            if (Header.GetFsHeader(i).ExistsSparseLayer() || Bin.I64(fs, 0x180) != 0)
+            NcaFsHeader header = Header.GetFsHeader(i);
+            byte[] fs = header.Bytes;
+            if (header.ExistsSparseLayer() || Bin.I64(fs, 0x180) != 0)
             {
                 throw new NotSupportedException("sparse and compressed layers (FS header 0x170, 0x180) are not built in the LibHac stand-in");
             }

@@ -251,6 +251,14 @@ public class ExtractTests : IDisposable
         Assert.Equal(0, Extract(game, "image2", "--romfs-image", "--allow-damaged").Code);
         Assert.Equal(asRead, ImageFile(File.ReadAllBytes(P("image2/RomFS.img")), "/dir/sub/b.bin"));
 
+        // A damaged file with a same-size counterpart in the compare dir is reported, not a crash.
+        Assert.Equal(3, Run([_keys, P("out.nsp"), "-", P("cmp"), P("allowed/RomFS")]).Code);
+        Assert.False(File.Exists(P("cmp/RomFS/dir/sub/b.bin")));
+        var exefs = new Game { Npdm = Pack.Bytes(0x1800, 7), DamageNpdm = true, Damage = "/dir/sub/b.bin" };
+        Assert.Equal(0, Extract(exefs, "exefs", "--allow-damaged").Code);
+        Assert.Equal([.. exefs.Npdm[..^1], (byte)(exefs.Npdm[^1] ^ 0xFF)], File.ReadAllBytes(P("exefs/ExeFS/main.npdm")));
+        Assert.Equal(asRead, File.ReadAllBytes(P("exefs/RomFS/dir/sub/b.bin")));
+
         Assert.Equal(3, Extract(game, "manifest", "--manifest").Code);
         Assert.Contains("/dir/sub/b.bin\t1536\t", File.ReadAllLines(P("manifest/romfs_manifest.tsv")));
     }

@@ -96,8 +96,9 @@ static class Pack
         return t.ToArray();
     }
 
-    // A PartitionFS section under hierarchical SHA-256 (blocks of 0x1000).
-    public static Section Sha(byte[] data)
+    // A PartitionFS section under hierarchical SHA-256 (blocks of 0x1000); damage: an offset in
+    // the data whose byte is flipped after hashing.
+    public static Section Sha(byte[] data, int damage = -1)
     {
         byte[] table = Hashes(data, 0x1000, false), hash = new byte[0xF8];
         SHA256.HashData(table).CopyTo(hash, 0);
@@ -106,7 +107,9 @@ static class Pack
         W(hash.AsSpan(0x30), table.Length);
         W(hash.AsSpan(0x38), Align(table.Length));
         W(hash.AsSpan(0x40), data.Length);
-        return new(1, 2, hash, [.. table, .. new byte[Align(table.Length) - table.Length], .. data]);
+        byte[] b = [.. table, .. new byte[Align(table.Length) - table.Length], .. data];
+        if (damage >= 0) b[b.Length - data.Length + damage] ^= 0xFF;
+        return new(1, 2, hash, b);
     }
 
     // A RomFS section under IVFC (blocks of 0x200); damage: an offset in the RomFS whose byte is
@@ -286,6 +289,8 @@ class Game
     public byte[] TitleKey;        // the Program and Control NCAs are under it, with a rights ID
     public int Ticket = -1;        // byte 0x281 of the .tik that carries TitleKey (0 common); -1: none
     public string Damage;          // a RomFS file whose first block no longer matches its hash
+    public byte[] Npdm = "META"u8.ToArray();
+    public bool DamageNpdm;        // main.npdm's last byte no longer matches its hash (past 0x1000 it spares the PFS0 header)
 
     public byte[] Nacp
     {
@@ -317,7 +322,8 @@ class Game
         {
             var control = new Dictionary<string, byte[]> { ["/control.nacp"] = Nacp };
             if (Icon is not null) control["/icon_AmericanEnglish.dat"] = Icon;
-            Section code = Pack.Sha(Pack.Pfs("PFS0", [("main", Nso), ("main.npdm", "META"u8.ToArray())]));
+            byte[] exefs = Pack.Pfs("PFS0", [("main", Nso), ("main.npdm", Npdm)]);
+            Section code = Pack.Sha(exefs, DamageNpdm ? exefs.Length - 1 : -1);
             Section data = RomFs is null ? null : Pack.Ivfc(Pack.RomFs(RomFs, Damage, out int at), at);
             ncas.Add((0, Pack.Nca(0, Id, key, rights, Sparse, code, data)));
             ncas.Add((2, Pack.Nca(2, Id, key, rights, false, Pack.Ivfc(Pack.RomFs(control, null, out _)))));

@@ -261,6 +261,12 @@ public class ExtractTests : IDisposable
 
         Assert.Equal(3, Extract(game, "manifest", "--manifest").Code);
         Assert.Contains("/dir/sub/b.bin\t1536\t", File.ReadAllLines(P("manifest/romfs_manifest.tsv")));
+        var nro = new Game { Damage = "/dir/c.nro", DamageAt = 0x300 };
+        nro.RomFs["/dir/c.nro"] = Pack.Bytes(0x400, 3);
+        Assert.Equal(0, Extract(nro, "manifest2", "--manifest", "--allow-damaged").Code);
+        byte[] nroAsRead = nro.RomFs["/dir/c.nro"].ToArray();
+        nroAsRead[0x300] ^= 0xFF;
+        Assert.Equal(nroAsRead, File.ReadAllBytes(P("manifest2/romfs_nro/dir/c.nro")));
     }
 
     [Fact]

@@ -288,7 +288,8 @@ class Game
     public byte Aoc;               // 5 (PublicData) or 4 (Data): an NCA of that type with the RomFS, not Program and Control
     public byte[] TitleKey;        // the Program and Control NCAs are under it, with a rights ID
     public int Ticket = -1;        // byte 0x281 of the .tik that carries TitleKey (0 common); -1: none
-    public string Damage;          // a RomFS file whose first block no longer matches its hash
+    public string Damage;          // a RomFS file whose block at DamageAt no longer matches its hash
+    public int DamageAt;
     public byte[] Npdm = "META"u8.ToArray();
     public bool DamageNpdm;        // main.npdm's last byte no longer matches its hash (past 0x1000 it spares the PFS0 header)
 
@@ -324,7 +325,7 @@ class Game
             if (Icon is not null) control["/icon_AmericanEnglish.dat"] = Icon;
             byte[] exefs = Pack.Pfs("PFS0", [("main", Nso), ("main.npdm", Npdm)]);
             Section code = Pack.Sha(exefs, DamageNpdm ? exefs.Length - 1 : -1);
-            Section data = RomFs is null ? null : Pack.Ivfc(Pack.RomFs(RomFs, Damage, out int at), at);
+            Section data = RomFs is null ? null : Pack.Ivfc(Pack.RomFs(RomFs, Damage, out int at), at < 0 ? at : at + DamageAt);
             ncas.Add((0, Pack.Nca(0, Id, key, rights, Sparse, code, data)));
             ncas.Add((2, Pack.Nca(2, Id, key, rights, false, Pack.Ivfc(Pack.RomFs(control, null, out _)))));
         }
